@@ -1,0 +1,5 @@
+namespace ZalsaZa.Launcher;
+
+public partial class App : System.Windows.Application
+{
+}
