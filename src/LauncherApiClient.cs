@@ -28,7 +28,7 @@ public sealed class LauncherApiClient
 
     public string ApiBaseUrl { get; }
 
-    public async Task<bool> PingAsync(CancellationToken cancellationToken)
+    public async Task<bool> PingAsync(CancellationToken cancellationToken = default)
     {
         try
         {
@@ -47,7 +47,7 @@ public sealed class LauncherApiClient
         string login,
         string password,
         DeviceFingerprintPayload fingerprint,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
         => PostAsync<LoginRequest, LoginResponse>(
             "/auth/login",
             new LoginRequest(login, password, ResolveClientVersion(), "launcher", fingerprint),
@@ -57,7 +57,7 @@ public sealed class LauncherApiClient
     public Task<ApiCallResult<DeviceCheckResponse>> CheckDeviceAsync(
         string token,
         DeviceFingerprintPayload fingerprint,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
         => PostAsync<DeviceCheckRequest, DeviceCheckResponse>(
             "/devices/check",
             new DeviceCheckRequest(fingerprint),
@@ -68,7 +68,7 @@ public sealed class LauncherApiClient
         string token,
         string displayName,
         DeviceFingerprintPayload fingerprint,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
         => PostAsync<DeviceRegistrationRequest, DeviceRegistrationResponse>(
             "/devices/register",
             new DeviceRegistrationRequest(displayName, fingerprint),
@@ -77,10 +77,10 @@ public sealed class LauncherApiClient
 
     public Task<ApiCallResult<RuntimeManifestResponse>> GetRuntimeManifestAsync(
         string token,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
         => GetAsync<RuntimeManifestResponse>("/runtime/manifest", token, cancellationToken);
 
-    public async Task LogoutAsync(string token, CancellationToken cancellationToken)
+    public async Task LogoutAsync(string token, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -98,7 +98,7 @@ public sealed class LauncherApiClient
         string targetPath,
         string? bearerToken,
         IProgress<double>? progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
