@@ -22,33 +22,27 @@ public sealed class LauncherDeviceFingerprintService
         int vmScore = CalculateVmScore();
         int remoteSessionScore = IsRemoteSession() ? 70 : 0;
         int remoteToolScore = CalculateRemoteToolScore();
-        string? motherboardHash = Hash(machineGuid);
-        _ = Hash(secureBootState);
-        string? mixedHash = Hash(string.Join("|",
+        string? machineGuidHash = Hash(machineGuid);
+        string primaryHash = Hash(string.Join("|",
             machineGuid ?? string.Empty,
             machineName,
             secureBootState ?? string.Empty)) ?? string.Empty;
         string version = "v1";
-        string? motherboard = motherboardHash;
-        string? secureBoot = secureBootState;
-        int vmScoreValue = vmScore;
-        int remoteSessionScoreValue = remoteSessionScore;
-        int remoteToolScoreValue = remoteToolScore;
-        int fingerprintConfidence = motherboardHash is null ? 40 : 60;
+        int fingerprintConfidence = machineGuidHash is null ? 40 : 60;
         string fingerprintSummary = $"machine={machineName} | user={userName} | secureBoot={secureBootState ?? "unknown"}";
         return new DeviceFingerprintPayload(
-            mixedHash,
+            primaryHash,
             version,
-            motherboard,
+            machineGuidHash,
             MainboardHash: null,
             BiosHash: null,
             CpuHash: null,
             DiskHash: null,
             null,
-            secureBoot,
-            vmScoreValue,
-            remoteSessionScoreValue,
-            remoteToolScoreValue,
+            secureBootState,
+            vmScore,
+            remoteSessionScore,
+            remoteToolScore,
             fingerprintConfidence,
             fingerprintSummary);
     }
