@@ -194,7 +194,7 @@ public sealed class LauncherApiClient
         {
             using var request = new HttpRequestMessage(HttpMethod.Post, $"{ApiBaseUrl}{path}")
             {
-                Content = JsonContent.Create(payload, options: null)
+                Content = JsonContent.Create(payload)
             };
             if (!string.IsNullOrWhiteSpace(token))
             {
