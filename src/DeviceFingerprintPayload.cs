@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using Microsoft.Win32;
-
 namespace ZalsaZa.Launcher;
 
 /// <summary>
